@@ -196,11 +196,10 @@ internal static class SniperSentryFireGuardPatch
                 return;
             }
 
-            var sentry = __instance;
             __result = SentryAmmoPolicy.ShouldAllowFire(
                 classifiedAsSniper,
-                sentry.Ammo,
-                SentryTargetingAccess.HasValidTarget(sentry));
+                __instance.Ammo,
+                SentryTargetingAccess.HasValidTarget(__instance));
         }
         catch (System.Exception error)
         {
